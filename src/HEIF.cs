@@ -24,7 +24,7 @@ static class HeifReader
 
 	static void LoadNative(string dir, string name)
 	{
-		if (LoadLibraryEx(Path.Combine(dir, name), IntPtr.Zero, 0x0900 /* SEARCH_DLL_LOAD_DIR | SEARCH_DEFAULT_DIRS */) == IntPtr.Zero) {
+		if (LoadLibraryEx(Path.Combine(dir, name), IntPtr.Zero, 0x1100 /* SEARCH_DLL_LOAD_DIR | SEARCH_DEFAULT_DIRS */) == IntPtr.Zero) {
 			throw new NotSupportedException("The OneDrive image decoder could not be loaded. Update OneDrive or install the Windows HEIF and HEVC extensions.");
 		}
 	}

@@ -14,7 +14,7 @@ using Microsoft.Win32;
 using WinForms = System.Windows.Forms;
 
 public class Viewer : Window {
-    private const string Types = ".heic .heif .hif .jpg .jpeg .png .bmp .tif .tiff";
+    internal const string Types = ".heic .heif .hif .jpg .jpeg .png .bmp .tif .tiff";
     private bool exporting;
 
     private readonly Grid root;

@@ -156,7 +156,7 @@ static class JpegExport
 			using (var file = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
 				Encode(image, file);
 			}
-			if (replace) { File.Replace(temp, destination, null); return destination; }
+			if (replace && File.Exists(destination)) { File.Replace(temp, destination, null); return destination; }
 			string name = Path.GetFileNameWithoutExtension(destination);
 			string final = destination;
 			for (int suffix = 2; ; suffix++) {

@@ -387,7 +387,7 @@ namespace HeicViewer.ViewModels
 
         /// <summary>
         /// A blank value drops both the folder and its file list. A new folder triggers a rescan,
-        /// while a repeated value does nothing, so stepping within one folder never rescans.
+        /// while a repeated value only refreshes navigation, so stepping within one folder never rescans.
         /// </summary>
         private string CurrentFileFolder
         {
@@ -405,13 +405,17 @@ namespace HeicViewer.ViewModels
                     _currentFileFolder = value;
                     UpdateFilesInCurrentFolder();
                 }
+                else if (_fileListInCurrentFolder != null)
+                {
+                    UpdateNavigationBtnStatus(_fileListInCurrentFolder.IndexOf(CurrentFileFullPath), _fileListInCurrentFolder.Count);
+                }
             }
         }
 
         /// <summary>
         /// Hidden files and extensions rejected by ImageUtils.IsSupportImageFile are skipped.
-        /// Navigation state is refreshed only when at least one file matches; otherwise the list
-        /// stays null.
+        /// Navigation state is refreshed either way; when no file matches the list stays null and
+        /// both arrows are disabled.
         /// </summary>
         private void UpdateFilesInCurrentFolder()
         {
@@ -447,6 +451,7 @@ namespace HeicViewer.ViewModels
                 return;
             }
             files = null;
+            UpdateNavigationBtnStatus(-1, 0);
             return;
         }
 
@@ -476,8 +481,8 @@ namespace HeicViewer.ViewModels
         /// </summary>
         public void gotoPreImageFile()
         {
-            int curIdx = _fileListInCurrentFolder.IndexOf(CurrentFileFullPath);
-            int count = _fileListInCurrentFolder.Count();
+            int curIdx = _fileListInCurrentFolder?.IndexOf(CurrentFileFullPath) ?? -1;
+            int count = _fileListInCurrentFolder?.Count() ?? 0;
             if (count <= 1)
             {
                 return;
@@ -493,8 +498,7 @@ namespace HeicViewer.ViewModels
             }
             string preFile = _fileListInCurrentFolder.ElementAt(curIdx);
             UpdateCurrentFile(preFile);
-            // Navigation state is set here as well, because a move within the same folder does not
-            // rescan and so does not refresh it.
+            // Navigation state is set here as well; a move within the same folder does not rescan.
             UpdateNavigationBtnStatus(curIdx, count);
         }
 
@@ -504,8 +508,8 @@ namespace HeicViewer.ViewModels
         /// </summary>
         public void gotoNextImageFile()
         {
-            int curIdx = _fileListInCurrentFolder.IndexOf(CurrentFileFullPath);
-            int count = _fileListInCurrentFolder.Count();
+            int curIdx = _fileListInCurrentFolder?.IndexOf(CurrentFileFullPath) ?? -1;
+            int count = _fileListInCurrentFolder?.Count() ?? 0;
             if (count <= 1)
             {
                 return;
@@ -619,7 +623,7 @@ namespace HeicViewer.ViewModels
 
             await doGetFileImage(thisTaskCts.Token).ConfigureAwait(false);
 
-            imageviewCts = null;
+            Interlocked.CompareExchange(ref imageviewCts, null, thisTaskCts);
         }
 
         private async Task doGetFileImage(CancellationToken cancellationToken)
@@ -643,7 +647,7 @@ namespace HeicViewer.ViewModels
                     //do nothing
                 }
 
-                if (image != null)
+                if (image != null && !cancellationToken.IsCancellationRequested)
                 {
                     CurrentFileImage = image;
                 }
@@ -661,7 +665,10 @@ namespace HeicViewer.ViewModels
             }
             finally
             {
-                IsGetingFileImage = false;
+                if (!cancellationToken.IsCancellationRequested)
+                {
+                    IsGetingFileImage = false;
+                }
             }
         }
 
@@ -718,6 +725,11 @@ namespace HeicViewer.ViewModels
             }
             catch (OperationCanceledException)
             {
+                // A load cancelled after GetHbitmap still releases the GDI handle.
+                if (hBitmap != IntPtr.Zero)
+                {
+                    NativeMethods.DeleteObject(hBitmap);
+                }
                 throw;
             }
             catch

@@ -173,6 +173,8 @@ namespace HeicViewer.Views
             }
             catch
             {
+                // The change was not applied, so the check box goes back to its earlier state.
+                sender.SetCheckedInBatch(!sender.IsChecked);
                 return;
             }
             finally

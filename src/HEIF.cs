@@ -108,10 +108,9 @@ static class HeifReader
 				Marshal.Copy(IntPtr.Add(data, checked(y * stride)), pixels, y * row, row);
 			}
 			for (int p = 0; p < pixels.Length; p += 4) {
-				byte tmp = pixels[p], tmp2 = pixels[p+1], tmp3 = pixels[p + 2];
-				pixels[p] = tmp3;
-				pixels[p+1] = tmp2;
-				pixels[p + 2] = tmp;
+				byte red = pixels[p];
+				pixels[p] = pixels[p + 2];
+				pixels[p + 2] = red;
 			}
 			BitmapSource source = BitmapSource.Create(w, h, 96, 96, PixelFormats.Bgra32, null, pixels, row);
 			source.Freeze();
@@ -131,17 +130,17 @@ static class JpegExport
 	{
 		var converted = new FormatConvertedBitmap(source, PixelFormats.Pbgra32, null, 0);
 		int w = source.PixelWidth, h = source.PixelHeight, stride = checked(w * 4);
-		byte[] overdraw = new byte[checked(stride * h)];
-		converted.CopyPixels(overdraw, stride, 0);
-		for (int p = 0; p < overdraw.Length; p += 4) {
-			int missing = 255 - overdraw[p + 3];
+		byte[] pixels = new byte[checked(stride * h)];
+		converted.CopyPixels(pixels, stride, 0);
+		for (int p = 0; p < pixels.Length; p += 4) {
+			int missing = 255 - pixels[p + 3];
 			for (int c = 0; c < 3; c++) {
-				overdraw[p + c] = (byte)Math.Min(255, overdraw[p + c] + missing);
+				pixels[p + c] = (byte)Math.Min(255, pixels[p + c] + missing);
 			}
 		}
 		// Premultiplied pixels are flattened onto white before dropping alpha.
 		var flattened = BitmapSource.Create(w, h, source.DpiX, source.DpiY,
-			PixelFormats.Bgr32, null, overdraw, stride);
+			PixelFormats.Bgr32, null, pixels, stride);
 		var encoder = new JpegBitmapEncoder { QualityLevel = 95 };
 		encoder.Frames.Add(BitmapFrame.Create(flattened));
 		encoder.Save(output);

@@ -20,7 +20,7 @@ public class Viewer : Window {
     private readonly Grid root;
     private readonly Canvas stage;
     private readonly Image photo;
-    private readonly TextBlock title;
+    private readonly TextBlock heading;
     private readonly TextBlock hint;
     private readonly TextBlock status;
     private readonly StackPanel empty;
@@ -48,19 +48,19 @@ public class Viewer : Window {
         if (exporting || display == null) return;
         BitmapSource image = display;
         image.Freeze();
-        string original = files[index];
+        string path = files[index];
         var save = new SaveFileDialog {
             Title = "Save as JPG",
             Filter = "JPEG image (*.jpg)|*.jpg",
             DefaultExt = ".jpg",
-            InitialDirectory = Path.GetDirectoryName(original),
-            FileName = Path.GetFileNameWithoutExtension(original)
-                + (Path.GetExtension(original).Equals(".jpg", StringComparison.OrdinalIgnoreCase) ? " (copy)" : "") + ".jpg",
+            InitialDirectory = Path.GetDirectoryName(path),
+            FileName = Path.GetFileNameWithoutExtension(path)
+                + (Path.GetExtension(path).Equals(".jpg", StringComparison.OrdinalIgnoreCase) ? " (copy)" : "") + ".jpg",
             OverwritePrompt = true
         };
         if (save.ShowDialog(this) != true) return;
         string destination = save.FileName;
-        if (string.Equals(original, destination, StringComparison.OrdinalIgnoreCase)) {
+        if (string.Equals(path, destination, StringComparison.OrdinalIgnoreCase)) {
             MessageBox.Show(this, "Choose a different filename to keep the original photo.", "Save as JPG");
             return;
         }
@@ -156,7 +156,7 @@ public class Viewer : Window {
 <DockPanel Background='#22272D' LastChildFill='False'><Viewbox Width='32' Height='32' Margin='16,0,0,0'><Canvas Width='64' Height='64'><Path Fill='#16352F' Data='M16,0 H48 Q64,0 64,16 V48 Q64,64 48,64 H16 Q0,64 0,48 V16 Q0,0 16,0 Z'/><Path Fill='#AEEDCC' Data='M12,17 Q12,12 17,12 H33 V18 H19 Q18,18 18,19 V43 L28,32 Q30,30 32,32 L39,39 L47,32 V27 H53 V47 Q53,52 48,52 H17 Q12,52 12,47 Z'/><Path Fill='#FCE3A0' Data='M39,11 H54 V26 H48 V21 L38,31 L34,27 L44,17 H39 Z'/><Path Fill='#AEEDCC' Data='M25,23 A3.5,3.5 0 1 1 25,30 A3.5,3.5 0 1 1 25,23 Z'/></Canvas></Viewbox><TextBlock Text='HEIC Viewer' FontSize='19' FontWeight='SemiBold' VerticalAlignment='Center' Margin='9,0,0,0'/><StackPanel DockPanel.Dock='Right' Orientation='Horizontal' Margin='0,0,14,0' VerticalAlignment='Center'><Button Name='open' Content='Open image' Background='#A9DDC5' Foreground='#132921'/><Button Name='saveJpg' Content='Save as JPG' ToolTip='Export the open photo (Ctrl+S)'/><Button Name='bulkJpg' Content='Bulk convert' ToolTip='Convert selected photos to JPG'/></StackPanel></DockPanel><StackPanel Grid.Row='1' VerticalAlignment='Bottom' HorizontalAlignment='Center' Panel.ZIndex='2' Margin='0,0,0,10' Orientation='Horizontal'><StackPanel Name='controls' Orientation='Horizontal'><Button Name='prev' Content='‹' ToolTip='Previous image (Left arrow)'/><Button Name='next' Content='›' ToolTip='Next image (Right arrow)'/><Button Name='minus' Content='−' ToolTip='Zoom out'/><Button Name='plus' Content='+' ToolTip='Zoom in'/><Button Name='fitBtn' Content='Fit' ToolTip='Fit to window (F)'/><Button Name='rotate' Content='Rotate' ToolTip='Rotate clockwise (R)'/></StackPanel></StackPanel>
 <Grid Grid.Row='1'><Canvas Name='stage' Background='Transparent' ClipToBounds='True'><Image Name='photo' Stretch='Fill' RenderOptions.BitmapScalingMode='HighQuality'/></Canvas><StackPanel Name='empty' HorizontalAlignment='Center' VerticalAlignment='Center' MaxWidth='550'><TextBlock Name='heading' Text='Drop a photo here' FontSize='32' FontWeight='SemiBold' TextAlignment='Center'/><TextBlock Name='hint' Text='Open a HEIC or HEIF image to view it.' Margin='12' FontSize='15' TextWrapping='Wrap' TextAlignment='Center' Foreground='#B1BBC3'/><Button Name='store' Content='Find HEIF extensions in Microsoft Store' HorizontalAlignment='Center' Visibility='Collapsed'/></StackPanel></Grid>
 <Border Grid.Row='2' Background='#20252A' Padding='18,0'><DockPanel><TextBlock DockPanel.Dock='Right' Name='exportStatus' VerticalAlignment='Center' Foreground='#A9DDC5' MaxWidth='320' TextTrimming='CharacterEllipsis' Margin='12,0,0,0'/><TextBlock Name='status' VerticalAlignment='Center' Text='Ready' TextTrimming='CharacterEllipsis' Foreground='#BBC5CB'/></DockPanel></Border></Grid>");
-        Content = root; stage = Part<Canvas>("stage"); photo = Part<Image>("photo"); title = Part<TextBlock>("heading"); hint = Part<TextBlock>("hint"); empty = Part<StackPanel>("empty"); status = Part<TextBlock>("status"); store = Part<Button>("store");
+        Content = root; stage = Part<Canvas>("stage"); photo = Part<Image>("photo"); heading = Part<TextBlock>("heading"); hint = Part<TextBlock>("hint"); empty = Part<StackPanel>("empty"); status = Part<TextBlock>("status"); store = Part<Button>("store");
         Bind("saveJpg", delegate { SaveJpg(); });
         Bind("bulkJpg", delegate { BulkJpg(); });
         Bind("open", delegate { Pick(); });
@@ -212,15 +212,15 @@ public class Viewer : Window {
     private async void LoadCurrent() {
         string path = files[index];
         Title = Path.GetFileName(path) + "  |  HEIC Viewer"; original = display = null; photo.Source = null; Buttons();
-        empty.Visibility = Visibility.Visible; store.Visibility = Visibility.Collapsed; title.Text = "Opening image…"; hint.Text = status.Text = Path.GetFileName(path);
-        long localRequest = ++request;
+        empty.Visibility = Visibility.Visible; store.Visibility = Visibility.Collapsed; heading.Text = "Opening image…"; hint.Text = status.Text = Path.GetFileName(path);
+        int localRequest = ++request;
         try {
             BitmapSource bitmap = await Task.Run(() => Decode(path));
             if (localRequest != request) return;
             original = display = bitmap; rotation = 0; photo.Source = display; empty.Visibility = Visibility.Collapsed; Fit(); Buttons();
         } catch (Exception ex) {
-            if (localRequest != request) return; title.Text = "Couldn’t open this image"; bool heif = new[] { ".heic", ".hif", ".heif" }.Contains(Path.GetExtension(path).ToLowerInvariant());
-            hint.Text = ex.Message; store.Visibility = heif ? Visibility.Visible : Visibility.Collapsed; status.Text = Path.GetFileName(path);
+            if (localRequest != request) return; heading.Text = "Couldn’t open this image";
+            hint.Text = ex.Message; store.Visibility = IsHeif(path) ? Visibility.Visible : Visibility.Collapsed; status.Text = Path.GetFileName(path);
         }
     }
     private Point Center() { return new Point(stage.ActualWidth / 2, stage.ActualHeight / 2); }

@@ -210,7 +210,7 @@ namespace HeicViewer.Views
                 }
 
                 var deSelectExts = Exts.Where(c => c.IsChecked == false).Select(c => c.ExtName).ToArray();
-                var selectExts = Exts.Where(p => p.IsChecked == true).Select(lang => lang.ExtName).ToArray();
+                var selectExts = Exts.Where(p => p.IsChecked == true).Select(p => p.ExtName).ToArray();
 
                 await Task.WhenAll(new[] {
                                             Task.Run(()=>{DefaultAppManager.ResetDefaultAppForExts(deSelectExts);}),
